@@ -7,6 +7,7 @@ namespace KNmPeaplBD.Stubs
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Reflection;
     using System.ServiceModel;
     using System.Threading;
     using KactusDiscovery;
@@ -37,7 +38,37 @@ namespace KNmPeaplBD.Stubs
             KnownTypesBehavior.Apply(host.AddServiceEndpoint(typeof(IKNmPeaplWCF), new NetTcpBinding(SecurityMode.None),
                 "net.tcp://localhost:" + port + "/IKNmPeaplWCF"));
             host.Open();
+            EmptyAcceptedChannels(host.ChannelDispatchers[0].Listener);
             return host;
+        }
+
+        /// <summary>
+        /// Mono's net.tcp listener keeps the channels it accepted in a list, and for each new
+        /// connection reads the remote address of every channel in it. A channel whose socket is
+        /// closed but that is not yet out of the list makes that read throw, and the new connection
+        /// is then dropped unanswered. The listener needs the list for nothing else, so it is given
+        /// one that stays empty. Other runtimes have no such field, and nothing is changed there.
+        /// </summary>
+        static void EmptyAcceptedChannels(object listener)
+        {
+            while (listener != null)
+            {
+                FieldInfo channels = listener.GetType().GetField("accepted_channels", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (channels != null)
+                {
+                    channels.SetValue(listener, Activator.CreateInstance(typeof(EmptyList<>).MakeGenericType(channels.FieldType.GetGenericArguments())));
+                    return;
+                }
+                FieldInfo inner = listener.GetType().GetField("inner_listener", BindingFlags.NonPublic | BindingFlags.Instance);
+                listener = inner == null ? null : inner.GetValue(listener);
+            }
+        }
+
+        class EmptyList<T> : SynchronizedCollection<T>
+        {
+            protected override void InsertItem(int index, T item)
+            {
+            }
         }
 
         static SqliteConnection CreateDatabase()
