@@ -137,6 +137,14 @@ namespace KNmPeaplBD.Stubs
             return "\"" + provider.Replace("\"", "\"\"") + "\"";
         }
 
+        /// <summary>
+        /// The list "@p1, @p2, …" with one parameter for each value.
+        /// </summary>
+        static string Parameters(object[] values)
+        {
+            return string.Join(", ", values.Select((v, i) => "@p" + (i + 1)));
+        }
+
         void CheckLogin()
         {
             if (user == null)
@@ -151,8 +159,7 @@ namespace KNmPeaplBD.Stubs
             {
                 try
                 {
-                    Execute("INSERT OR REPLACE INTO " + Table(ProviderName) + " VALUES (" +
-                        string.Join(", ", row.Select((v, i) => "@p" + (i + 1))) + ")", row);
+                    Execute("INSERT OR REPLACE INTO " + Table(ProviderName) + " VALUES (" + Parameters(row) + ")", row);
                 }
                 catch (FaultException e)
                 {
@@ -179,8 +186,7 @@ namespace KNmPeaplBD.Stubs
             CheckLogin();
             if (Data.Length == 1 && "".Equals(Data[0]))
                 return Query("SELECT * FROM " + Table(ProviderName));
-            return Query("SELECT * FROM " + Table(ProviderName) + " WHERE rowid IN (" +
-                string.Join(", ", Data.Select((v, i) => "@p" + (i + 1))) + ")", Data);
+            return Query("SELECT * FROM " + Table(ProviderName) + " WHERE rowid IN (" + Parameters(Data) + ")", Data);
         }
 
         public object AS_GetProviderNames()
@@ -255,11 +261,8 @@ namespace KNmPeaplBD.Stubs
         public int GenerarRMT(object[] pDataIN)
         {
             CheckLogin();
-            lock (db)
-            {
-                Execute("INSERT INTO RMT (DATOS) VALUES (@p1)", new object[] { string.Join("|", pDataIN) });
-                return (int)(long)((object[])Query("SELECT last_insert_rowid()")[0])[0];
-            }
+            return Run("INSERT INTO RMT (DATOS) VALUES (@p1); SELECT last_insert_rowid()", new object[] { string.Join("|", pDataIN) },
+                command => (int)(long)command.ExecuteScalar());
         }
 
         public void AsignaEmpresa(object[] pDataIN)
