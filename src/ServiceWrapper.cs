@@ -39,7 +39,7 @@ namespace KactusDiscovery
 
         public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
         {
-            return base.CreateSerializer(type, name, ns, (knownTypes ?? new Type[0]).Union(operation.KnownTypes).ToList());
+            return base.CreateSerializer(type, name, ns, knownTypes.Union(operation.KnownTypes).ToList());
         }
 
         /// <summary>
