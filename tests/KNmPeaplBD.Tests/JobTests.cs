@@ -185,11 +185,9 @@ namespace KNmPeaplBD.Tests
         [Fact]
         public void DisposeClosesTheChannel()
         {
-            using (KNmPeapl peapl = server.Connect())
-            {
-                peapl.Dispose();
-                Assert.Throws<COMException>(() => peapl.BuscarFechaServidor());
-            }
+            KNmPeapl peapl = server.Connect();
+            peapl.Dispose();
+            Assert.Throws<COMException>(() => peapl.BuscarFechaServidor());
         }
     }
 }
