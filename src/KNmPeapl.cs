@@ -38,14 +38,15 @@ namespace KNmPeaplBD
         {
             this.Set_Appserver(g_valueA, g_valueB);
             // ProgramLogin returns 0 on a communication failure, so only a result of 1 raises
-            // here. Any other result lets the caller go on and retry on the new channel.
+            // here. Any other result lets the caller go on with the new channel.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
 
         /// <summary>
-        /// Retried once after a dropped connection or timeout. A second failure inside the handler
-        /// escapes as the raw WCF exception, not a COMException.
+        /// Retried once after a dropped connection. A timeout logs in again but is reported, not
+        /// resent, since the server may already have applied the updates. A second failure inside
+        /// the handler escapes as the raw WCF exception, not a COMException.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -70,7 +71,7 @@ namespace KNmPeaplBD
             }
             catch (TimeoutException timeoutEx)
             {
-                InicializaServer(); object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData); return result == null ? DBNull.Value : result;
+                InicializaServer(); throw new COMException(timeoutEx.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -484,8 +485,8 @@ namespace KNmPeaplBD
         }
 
         /// <summary>
-        /// Retried once like AS_ApplyUpdates. If the first attempt reached the server before
-        /// failing, the statement may run twice.
+        /// Retried once after a dropped connection like AS_ApplyUpdates. A timeout logs in again but
+        /// is reported, not resent, since the server may already have run the statement.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -513,11 +514,7 @@ namespace KNmPeaplBD
             catch (TimeoutException timeoutEx)
             {
                 InicializaServer();
-                object[] objs = (object[])pDataIN;
-                object[] objs2;
-                int result = com.EjecutarSQL(objs, out objs2, out pStError);
-                pDataOUT = objs2;
-                return result;
+                throw new COMException(timeoutEx.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

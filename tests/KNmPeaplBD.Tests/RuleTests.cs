@@ -13,6 +13,8 @@ namespace KNmPeaplBD.Tests
     {
         readonly Server server;
 
+        const string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+
         public RuleTests(Server server)
         {
             this.server = server;
@@ -82,6 +84,7 @@ namespace KNmPeaplBD.Tests
         {
             KNmPeapl records = server.Connect();
             KNmPeapl sql = server.Connect();
+            KNmPeapl apply = server.Connect();
             KNmPeapl generic = server.Connect();
             JobTests.CreateTable(generic, "T_LOST", "Ana");
             KNmPeapl refused = server.Connect();
@@ -95,13 +98,18 @@ namespace KNmPeaplBD.Tests
             object parameters = DBNull.Value;
             int count;
             Assert.Equal(new object[] { new object[] { 1L, "Ana" } }, records.AS_GetRecords("T_LOST", -1, out count, 0, "", ref parameters, ref owner));
+            // Mono reports the first call on a lost session as a timeout, which logs in again but is
+            // not resent, since the server may already have run it.
+            Assert.EndsWith(Message, Assert.Throws<COMException>(() => JobTests.Sql(sql, "SELECT NOMBRE FROM T_LOST")).Message);
             Assert.Equal(new object[] { new object[] { "Ana" } }, JobTests.Sql(sql, "SELECT NOMBRE FROM T_LOST"));
+            int errors;
+            Assert.EndsWith(Message, Assert.Throws<COMException>(() => apply.AS_ApplyUpdates("T_LOST", new object[] { new object[] { 2, "Luis" } }, 0, out errors, ref owner)).Message);
             Assert.Equal(error, Assert.Throws<COMException>(() => refused.AS_GetRecords("T_LOST", -1, out count, 0, "", ref parameters, ref owner)).Message);
 
             COMException lost = Assert.Throws<COMException>(() => generic.Generic(new object[] { "DELETE FROM T_LOST" }, out data));
-            Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", lost.Message);
+            Assert.EndsWith(Message, lost.Message);
             Assert.Single(JobTests.Sql(sql, "SELECT * FROM T_LOST"));
-            foreach (KNmPeapl peapl in new[] { records, sql, refused })
+            foreach (KNmPeapl peapl in new[] { records, sql, apply, refused })
                 peapl.Dispose();
         }
 
