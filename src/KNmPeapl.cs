@@ -534,13 +534,14 @@ namespace KNmPeaplBD
 
 
         /// <summary>
-        /// Replaces the channel without closing the old one; the previous channel is simply
-        /// dropped.
+        /// Replaces the channel, aborting the previous one so that its connection is released.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<KNmPeaplBD.ServiceReference.IKNmPeaplWCF>(valueA, valueB).Channel;
         }
 
