@@ -15,7 +15,7 @@ namespace KNmPeaplBD
         /// <summary>
         /// Must be called first: it creates the channel all other members use.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string server, string port);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);

@@ -36,7 +36,7 @@ namespace KNmPeaplBD
         /// </summary>
         private void InicializaServer()
         {
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_server, g_port);
             // ProgramLogin returns 0 on a communication failure, so only a result of 1 raises
             // here. Any other result lets the caller go on with the new channel.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -529,20 +529,20 @@ namespace KNmPeaplBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_server;
+        string g_port;
 
 
         /// <summary>
         /// Replaces the channel, aborting the previous one so that its connection is released.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string server, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_server = server;
+            g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<KNmPeaplBD.ServiceReference.IKNmPeaplWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<KNmPeaplBD.ServiceReference.IKNmPeaplWCF>(server, port).Channel;
         }
 
 
