@@ -294,24 +294,24 @@ namespace KNmPeaplBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException ex2)
+            catch (CommunicationException ex)
             {
                 // Connection failures and timeouts return 0 with the error text instead of
                 // throwing. InicializaServer relies on this to avoid treating them as a login
                 // failure.
                 p_data_out = 0;
-                p_txtError = ex2.Message;
+                p_txtError = ex.Message;
                 return 0;
             }
-            catch (TimeoutException ex2)
+            catch (TimeoutException ex)
             {
                 p_data_out = 0;
-                p_txtError = ex2.Message;
+                p_txtError = ex.Message;
                 return 0;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                throw new COMException(ex3.Message);
+                throw new COMException(ex.Message);
             }
         }
 
