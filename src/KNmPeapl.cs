@@ -285,9 +285,9 @@ namespace KNmPeaplBD
             {
                 g_data_in = p_data_in;
                 object[] objs = (object[])p_data_in;
-                object[] objs2;
-                int result = com.ProgramLogin(objs, out objs2, out p_txtError);
-                p_data_out = objs2;
+                object[] objsOut;
+                int result = com.ProgramLogin(objs, out objsOut, out p_txtError);
+                p_data_out = objsOut;
                 return result;
             }
             catch (FaultException exception)
@@ -329,9 +329,9 @@ namespace KNmPeaplBD
                 objs = (object[])pDataIN;
             try
             {
-                object[] objs2;
-                int result = com.Generic(objs, out objs2);
-                pDataOUT = objs2;
+                object[] objsOut;
+                int result = com.Generic(objs, out objsOut);
+                pDataOUT = objsOut;
                 return result;
             }
             catch (FaultException exception)
@@ -410,9 +410,9 @@ namespace KNmPeaplBD
             try
             {
                 object[] objs = (object[])pArrPrograma;
-                object[] objs2;
-                com.BuscarPathProgramaArreglo(objs, pStParams, pStTipUsua, pStCodUsua, out objs2);
-                pDataOUT = objs2;
+                object[] objsOut;
+                com.BuscarPathProgramaArreglo(objs, pStParams, pStTipUsua, pStCodUsua, out objsOut);
+                pDataOUT = objsOut;
             }
             catch (FaultException exception)
             {
@@ -493,9 +493,9 @@ namespace KNmPeaplBD
             try
             {
                 object[] objs = (object[])pDataIN;
-                object[] objs2;
-                int result = com.EjecutarSQL(objs, out objs2, out pStError);
-                pDataOUT = objs2;
+                object[] objsOut;
+                int result = com.EjecutarSQL(objs, out objsOut, out pStError);
+                pDataOUT = objsOut;
                 return result;
             }
             catch (FaultException exception)
@@ -506,9 +506,9 @@ namespace KNmPeaplBD
             {
                 InicializaServer();
                 object[] objs = (object[])pDataIN;
-                object[] objs2;
-                int result = com.EjecutarSQL(objs, out objs2, out pStError);
-                pDataOUT = objs2;
+                object[] objsOut;
+                int result = com.EjecutarSQL(objs, out objsOut, out pStError);
+                pDataOUT = objsOut;
                 return result;
             }
             catch (TimeoutException timeoutEx)
