@@ -359,9 +359,7 @@ namespace KNmPeaplBD
         {
             try
             {
-                DateTime dateTime;
-                dateTime = com.BuscarFechaServidor();
-                return dateTime;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException exception)
             {
@@ -437,9 +435,7 @@ namespace KNmPeaplBD
             try
             {
                 object[] objs = (object[])pDataIN;
-                int result;
-                result = com.GenerarRMT(objs);
-                return result;
+                return com.GenerarRMT(objs);
             }
             catch (FaultException exception)
             {
